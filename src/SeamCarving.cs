@@ -1,7 +1,6 @@
 using PaintDotNet;
 using PaintDotNet.Effects;
 using PaintDotNet.IndirectUI;
-using PaintDotNet.Threading;
 using PaintDotNet.PropertySystem;
 using System;
 using System.Collections.Generic;
@@ -130,12 +129,29 @@ namespace SeamCarvingEffect
 	public partial class SeamCarvingEffectPlugin : PropertyBasedEffect
 	{
 		/// <summary>
-		/// These imports are declared for use outside the code shown here.
+		/// These imports serve LoadLocalizedString.
 		/// </summary>
 		[DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
 		static extern IntPtr GetModuleHandle(string lpModuleName);
 		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
 		static extern int LoadString(IntPtr hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
+
+		/// <summary>
+		/// Gives the string uID of the module moduleName, else fallback. Under Mono the imports
+		/// cannot be called, and fallback is what it gives.
+		/// </summary>
+		static string LoadLocalizedString(string moduleName, uint uID, string fallback)
+		{
+			try
+			{
+				StringBuilder text = new StringBuilder(256);
+				if (LoadString(GetModuleHandle(moduleName), uID, text, text.Capacity) > 0) return text.ToString();
+			}
+			catch (EntryPointNotFoundException)
+			{
+			}
+			return fallback;
+		}
 
 		RichTextBox rtb_HelpBox;
 		Button btn_HelpBoxOKButton;
@@ -201,7 +217,7 @@ namespace SeamCarvingEffect
                      // decoded text.
                      while (offset < decompressedBuffer.Length)
                      {
-                         int bytesRead = gZipStream.Read(decompressedBuffer.AsSpan(offset));
+                         int bytesRead = gZipStream.Read(decompressedBuffer, offset, decompressedBuffer.Length - offset);
                          if (bytesRead == 0) break;
                          offset += bytesRead;
                      }
@@ -526,6 +542,23 @@ namespace SeamCarvingEffect
 		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
 		static extern int LoadString(IntPtr hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
 
+		/// <summary>
+		/// Gives the string uID of the module moduleName, else fallback. Under Mono the imports
+		/// cannot be called, and fallback is what it gives.
+		/// </summary>
+		static string LoadLocalizedString(string moduleName, uint uID, string fallback)
+		{
+			try
+			{
+				StringBuilder text = new StringBuilder(256);
+				if (LoadString(GetModuleHandle(moduleName), uID, text, text.Capacity) > 0) return text.ToString();
+			}
+			catch (EntryPointNotFoundException)
+			{
+			}
+			return fallback;
+		}
+
 		RichTextBox rtb_HelpBox;
 		Button btn_HelpBoxOKButton;
 
@@ -579,7 +612,7 @@ namespace SeamCarvingEffect
                      int offset = 0;
                      while (offset < decompressedBuffer.Length)
                      {
-                         int bytesRead = gZipStream.Read(decompressedBuffer.AsSpan(offset));
+                         int bytesRead = gZipStream.Read(decompressedBuffer, offset, decompressedBuffer.Length - offset);
                          if (bytesRead == 0) break;
                          offset += bytesRead;
                      }
