@@ -77,7 +77,7 @@ namespace PaintDotNet.StandIn
 			{
 				text.AppendFormat("  {0}: {1} to {2}, default {3}\n", configUI.GetPropertyControlValue(property.Name, ControlInfoPropertyNames.DisplayName), property.MinValue, property.MaxValue, property.DefaultValue);
 				object note = configUI.GetPropertyControlValue(property.Name, ControlInfoPropertyNames.Description);
-				if (note != null) text.AppendLine("  " + note.ToString().Replace("\n", "\n  "));
+				if (note != null) text.Append("  " + note.ToString().Replace("\n", "\n  ") + "\n");
 			}
 			return text.ToString();
 		}

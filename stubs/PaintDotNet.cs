@@ -250,7 +250,6 @@ namespace PaintDotNet.Effects
 	[Flags]
 	public enum EffectFlags : long
 	{
-		None = 0,
 		Configurable = 1
 	}
 
@@ -311,17 +310,15 @@ namespace PaintDotNet.Effects
 			Name = name;
 			Image = image;
 			SubMenuName = subMenuName;
-			Options = options;
 		}
 
 		public string Name { get; }
 		public Image Image { get; }
 		public string SubMenuName { get; }
-		public EffectOptions Options { get; }
 
 		public IServiceProvider Services { get; set; }
 		public EffectEnvironmentParameters EnvironmentParameters { get; set; }
-		public bool IsCancelRequested { get; set; }
+		public bool IsCancelRequested { get; }
 		protected RenderArgs DstArgs { get; private set; }
 		protected RenderArgs SrcArgs { get; private set; }
 
