@@ -512,8 +512,8 @@ namespace SeamCarvingEffect
 			if (rect.Contains(new Point(centerX, centerY)) && (Something2Do == false) && (Amount1 != 0))
 			{
 				// Render runs on worker threads, so the message box is marshalled to the UI thread
-				// of the active form.
-				Form.ActiveForm.Invoke(new Action(() =>
+				// of the active form, or of the first open form when the application is not in front.
+				(Form.ActiveForm ?? Application.OpenForms[0]).Invoke(new Action(() =>
 				{
 					// No seam was found even on the first pass.
 					if (SuccessfulCuts == 0)
@@ -870,7 +870,7 @@ namespace SeamCarvingEffect
 			// As in the vertical effect, this shows one warning per render, from the centre tile.
 			if (rect.Contains(new Point(centerX, centerY)) && (Something2Do == false) && (Amount1 != 0))
 			{
-				Form.ActiveForm.Invoke(new Action(() =>
+				(Form.ActiveForm ?? Application.OpenForms[0]).Invoke(new Action(() =>
 				{
 					if (SuccessfulCuts == 0)
 					{ // there is nothing to cut

@@ -31,8 +31,9 @@ namespace SeamCarvingEffect.Tests
 
 		/// <summary>
 		/// Renders as the host does and answers each box it shows, giving back what they said.
+		/// Unless inFront, the host's window is hidden, so the application is not the active one.
 		/// </summary>
-		static Surface Render(EffectRun run, int amount, List<string> shown, bool help = false)
+		static Surface Render(EffectRun run, int amount, List<string> shown, bool help = false, bool inFront = true)
 		{
 			HashSet<Form> answered = new HashSet<Form>();
 			EventHandler answer = (sender, e) =>
@@ -55,6 +56,9 @@ namespace SeamCarvingEffect.Tests
 				}
 			};
 			Application.Idle += answer;
+			// Posted before the host's window opens, so it is hidden before the render can find it active.
+			if (!inFront)
+				new WindowsFormsSynchronizationContext().Post(_ => Application.OpenForms.Cast<Form>().Single(f => f.Text == run.WindowTitle).Hide(), null);
 			try
 			{
 				return run.Render(amount, help);
@@ -127,16 +131,18 @@ namespace SeamCarvingEffect.Tests
 		/// two seams through.
 		/// </summary>
 		[Theory]
-		[InlineData(Vertical, false, "There are no unprotected paths through your photograph.\nYou may need to trim excess transparent areas before trying again.")]
-		[InlineData(Horizontal, false, "There are no unprotected paths through your photograph.\nYou may need to trim excess transparent areas before trying again.")]
-		[InlineData(Vertical, true, "The maximum safe paths through your photograph have been cut.\nTotal number of seams cut: 2")]
-		[InlineData(Horizontal, true, "The maximum safe paths through your photograph have been cut.\nTotal number of seams cut: 2")]
-		public void CarvingThatStopsShortWarnsOnce(string effectName, bool gap, string warning)
+		[InlineData(Vertical, false, true, "There are no unprotected paths through your photograph.\nYou may need to trim excess transparent areas before trying again.")]
+		[InlineData(Horizontal, false, true, "There are no unprotected paths through your photograph.\nYou may need to trim excess transparent areas before trying again.")]
+		[InlineData(Vertical, true, true, "The maximum safe paths through your photograph have been cut.\nTotal number of seams cut: 2")]
+		[InlineData(Horizontal, true, true, "The maximum safe paths through your photograph have been cut.\nTotal number of seams cut: 2")]
+		[InlineData(Vertical, false, false, "There are no unprotected paths through your photograph.\nYou may need to trim excess transparent areas before trying again.")]
+		[InlineData(Horizontal, true, false, "The maximum safe paths through your photograph have been cut.\nTotal number of seams cut: 2")]
+		public void CarvingThatStopsShortWarnsOnce(string effectName, bool gap, bool inFront, string warning)
 		{
 			Func<int, int, ColorBgra> pixel = (along, across) => across == 2 && !(gap && along >= 1 && along <= 2) ? ColorBgra.Transparent : Grey;
 			Surface source = effectName == Vertical ? Image(6, 4, pixel) : Image(4, 6, (x, y) => pixel(y, x));
 			List<string> shown = new List<string>();
-			Render(Open(effectName, source), 5, shown);
+			Render(Open(effectName, source), 5, shown, inFront: inFront);
 
 			Assert.Equal(new[] { warning }, shown);
 		}
