@@ -398,7 +398,7 @@ namespace SeamCarvingEffect
 
 								if (x > 0) color1 = wrk[x - 1, y];
 								color2 = wrk[x, y];
-								if (x < (wrk.Width - 2)) color3 = wrk[x + 1, y];
+								if (x < (wrk.Width - 1)) color3 = wrk[x + 1, y];
 
 								int ColorDistance = 0;
 								if ((color1.A == 255) || (color2.A == 255) || (color3.A == 255))
@@ -768,7 +768,7 @@ namespace SeamCarvingEffect
 
 								if (x > 0) color1 = wrk[y, x - 1];
 								color2 = wrk[y, x];
-								if (x < (wrk.Height - 2)) color3 = wrk[y, x + 1];
+								if (x < (wrk.Height - 1)) color3 = wrk[y, x + 1];
 
 								int ColorDistance = 0;
 								if ((color1.A == 255) || (color2.A == 255) || (color3.A == 255))
