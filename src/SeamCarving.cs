@@ -375,15 +375,14 @@ namespace SeamCarvingEffect
 				{
 					int bestdist = int.MaxValue;
 					List<int> bestMove = new List<int>();
-					// Despite its name, starty is the starting column. Every column in row 0 is
-					// tried as a seed.
-					for (int starty = 0; starty < wrk.Width; starty++)
+					// Every column in row 0 is tried as a seed.
+					for (int seed = 0; seed < wrk.Width; seed++)
 					{
                         if (IsCancelRequested) return;
 						List<int> thisMove = new List<int>();
 						int dist = 0;
-						thisMove.Add(starty);
-						int x = starty;
+						thisMove.Add(seed);
+						int x = seed;
 						ColorBgra basecolor, color1, color2, color3;
 						basecolor = wrk[x, 0];
 						// A seed on a pixel that is not fully opaque is rejected. This includes
@@ -436,7 +435,7 @@ namespace SeamCarvingEffect
 							}
 						}
 						
-					} // for starty
+					} // for seed
 					Something2Do = (bestdist < int.MaxValue);
 					if (Something2Do)
 					{
@@ -746,14 +745,14 @@ namespace SeamCarvingEffect
 				{
 					int bestdist = int.MaxValue;
 					List<int> bestMove = new List<int>();
-					// starty is a seed row in column 0. Each row is tried in turn.
-					for (int starty = 0; starty < wrk.Height; starty++)
+					// seed is a row in column 0. Each row is tried in turn.
+					for (int seed = 0; seed < wrk.Height; seed++)
 					{
                         if (IsCancelRequested) return;
                         List<int> thisMove = new List<int>();
 						int dist = 0;
-						thisMove.Add(starty);
-						int x = starty;
+						thisMove.Add(seed);
+						int x = seed;
 						ColorBgra basecolor, color1, color2, color3;
 						// Indexing is [column, row], so wrk[0, x] is the left-edge pixel of row x.
 						basecolor = wrk[0, x];
@@ -804,7 +803,7 @@ namespace SeamCarvingEffect
 							}
 						}
 						
-					} // for starty
+					} // for seed
 					Something2Do = (bestdist < int.MaxValue);
 
 
