@@ -235,10 +235,9 @@ namespace SeamCarvingEffect
 		private void OnWindowHelpButtonClicked(IWin32Window owner, string helpContent)
 		{
 			Assembly myAssembly = Assembly.GetExecutingAssembly();
-			String resourceName = helpContent;
 			String helpRTF = "";
 
-			using (Stream stream = myAssembly.GetManifestResourceStream(resourceName))
+			using (Stream stream = myAssembly.GetManifestResourceStream(helpContent))
 			using (StreamReader reader = new StreamReader(stream))
 			{
 				helpRTF = reader.ReadToEnd();
@@ -624,10 +623,9 @@ namespace SeamCarvingEffect
 		private void OnWindowHelpButtonClicked(IWin32Window owner, string helpContent)
 		{
 			Assembly myAssembly = Assembly.GetExecutingAssembly();
-			String resourceName = helpContent;
 			String helpRTF = "";
 
-			using (Stream stream = myAssembly.GetManifestResourceStream(resourceName))
+			using (Stream stream = myAssembly.GetManifestResourceStream(helpContent))
 			using (StreamReader reader = new StreamReader(stream))
 			{
 				helpRTF = reader.ReadToEnd();
